@@ -1,0 +1,69 @@
+using System.Linq;
+using System.Windows.Forms;
+using torneTec.BusNavigator.Automation.Internal;
+using Xunit;
+
+namespace BusNavigatorControlTests
+{
+    public class ShowTests
+    {
+        private const string SampleTree =
+            "Sys {RootNode}\n" +
+            "  TopMonitor {DisableMonitor}\n" +
+            "  TopLogger {DisableLogger}\n" +
+            "  TopFilter {MonitorFilter}\n" +
+            "  Master {Processor}\n" +
+            "    CAN HW {RTCANHW}\n" +
+            "      HwFilter {MonitorFilter}\n" +
+            "      CAN1 {Controller}\n" +
+            "        CAN1 Monitor {DisableMonitor}\n" +
+            "        Logger {DisableLogger}\n" +
+            "        Replay {DisableReplay}\n" +
+            "        Filter {MonitorFilter}\n" +
+            "        Body [body.dbc] {DisabledRTDB}\n" +
+            "          Speed (0x10) {RXMessage}\n" +
+            "            Mode {ModeManagerSignal}\n" +
+            "            Depends {ModeDependentSignal}\n" +
+            "            Plain {MessageSig}\n" +
+            "          Light (0x20) {TXMessage}\n" +
+            "          Dyn (0x30) {RXTXMessage}\n" +
+            "          Free (0x40) {RXMessage}\n" +
+            "          BodyVariant[] {DisabledUDDB}\n" +
+            "    LIN HW {RTLINHW}\n" +
+            "      HwLogger {DisableLogger}\n" +
+            "      LIN1 {Controller}\n" +
+            "        LinDb [lin] {DisabledRTDB}\n" +
+            "          Seat (0x5) {TXMessage}\n" +
+            "  Slave {Processor}\n" +
+            "  GW[CAN1-LIN1] {OperationalGateway}\n" +
+            "  MGW[Body-LinDb] {NonOperationalGateway}\n";
+
+        [Fact]
+        public void AddBusConfigurationShowsEveryNodeWithItsIcon()
+        {
+            using (Host host = new Host())
+            {
+                Sample first = new Sample("Sys");
+                host.Add(first.Configuration);
+                Assert.Equal(SampleTree, host.Dump(host.Tree.Nodes));
+
+                host.Add(new Sample("Other").Configuration);
+                host.Add(first.Configuration);
+                Assert.Equal(new[] { "Sys", "Other" }, host.Tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(SampleTree + SampleTree.Replace("Sys {", "Other {"), host.Dump(host.Tree.Nodes));
+            }
+        }
+
+        [Fact]
+        public void NullConfigurationIsReportedAndAddsNothing()
+        {
+            using (Host host = new Host())
+            {
+                ErrorHandler.Messages.Clear();
+                host.Add(null);
+                Assert.Empty(host.Tree.Nodes);
+                Assert.Equal(new[] { "Error ConfigurationNotInitialized (ShowBoth)", "Error ConfigurationNotInitialized (log)" }, ErrorHandler.Messages);
+            }
+        }
+    }
+}
