@@ -201,7 +201,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
 
 		public void SetParentWindowHandle(int handle)
 		{
-			if (-1 != m_Handle)
+			if (-1 != handle)
 			{
 				m_Handle = handle;
 				SetParent(TreeView.Handle, new IntPtr(m_Handle));
