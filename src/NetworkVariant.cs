@@ -70,7 +70,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                                             List<TreeNode> dynamicMessages = m_DynMessageVsNodeMapper[internalMessage];
                                             foreach (TreeNode dynamicNode in dynamicMessages)
                                             {
-                                                TreeView.Nodes.Remove(dynamicNode);
+                                                dynamicNode.Remove();
                                                 // Event handlers are detached for each removed node
                                                 // so the old nodes no longer react to message
                                                 // changes.

@@ -1627,9 +1627,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                 if (filterNode != null)
                 {
                     UnRegisterMonitorFilterEvents(e.MonitorFilter as IBnMonitoringFilter);
-                    // Only root-level nodes are removed from TreeView.Nodes; a filter node that
-                    // sits deeper stays in the tree even though its events are released.
-                    TreeView.Nodes.Remove(filterNode);
+                    filterNode.Remove();
                 }
             }
             else
@@ -1866,9 +1864,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             if (removeNode != null)
             {
                 UnRegisterEvents(removeNode);
-                // As with filters, removing from TreeView.Nodes only affects root nodes; nested
-                // nodes have to be removed through their parent's collection.
-                TreeView.Nodes.Remove(removeNode);
+                removeNode.Remove();
             }
             return removeNode;
         }
