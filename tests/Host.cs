@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -76,8 +77,50 @@ namespace BusNavigatorControlTests
                 .First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(target, args);
         }
 
+        public string[] Roots()
+        {
+            return Tree.Nodes.Cast<TreeNode>().Select(node => node.Text).ToArray();
+        }
+
+        public void Select(object item)
+        {
+            Tree.SelectedNode = Node(item);
+        }
+
+        public void Key(Keys key)
+        {
+            Raise(Tree, "OnKeyDown", new KeyEventArgs(key));
+        }
+
+        public void RightClick(object item)
+        {
+            Node(item).EnsureVisible();
+            Rectangle bounds = Node(item).Bounds;
+            Raise(Tree, "OnNodeMouseClick", new TreeNodeMouseClickEventArgs(Node(item), MouseButtons.Right, 1, bounds.X + 1, bounds.Y + 1));
+        }
+
+        /// <summary>Sends a window message through the target's WndProc.</summary>
+        public static void Send(Control target, int msg, int wParam)
+        {
+            Raise(target, "WndProc", Message.Create(target.Handle, msg, (IntPtr)wParam, IntPtr.Zero));
+        }
+
+        /// <summary>
+        /// Holds modifier keys down as X11 key presses would: Mono reads Control.ModifierKeys from
+        /// its X11 keyboard's key state.
+        /// </summary>
+        public static void Hold(Keys modifiers)
+        {
+            object keyboard = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11")
+                .GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            byte[] keyState = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(keyboard);
+            keyState[(int)Keys.ShiftKey] = (byte)((modifiers & Keys.Shift) != 0 ? 0x80 : 0);
+            keyState[(int)Keys.ControlKey] = (byte)((modifiers & Keys.Control) != 0 ? 0x80 : 0);
+        }
+
         public void Dispose()
         {
+            Hold(Keys.None);
             Form.Dispose();
         }
     }
