@@ -82,6 +82,13 @@ namespace BusNavigatorControlTests
             return Tree.Nodes.Cast<TreeNode>().Select(node => node.Text).ToArray();
         }
 
+        /// <summary>The nodes the tree holds as selected (CustomTreeView.SelectedNodes).</summary>
+        public object[] SelectedItems()
+        {
+            return ((System.Collections.Generic.List<TreeNode>)Tree.GetType().GetProperty("SelectedNodes").GetValue(Tree))
+                .Select(node => node.Tag).ToArray();
+        }
+
         public void Select(object item)
         {
             Tree.SelectedNode = Node(item);
