@@ -614,7 +614,7 @@ namespace torneTec.BusNavigator.BusConfigurationDocument
 
         public Logging(string name) : base(name) { }
 
-        /// <summary>Declared by the host's interface; nothing in the navigator raises a need for it.</summary>
+        /// <summary>Declared by the host's interface; the stand-in keeps no active state that would raise it.</summary>
         public event EventHandler LoggerActiveStateChangedEvent { add { } remove { } }
         public event EventHandler LoggerRunningStateChangedEvent;
         public event EventHandler LoggerNameChanged;
