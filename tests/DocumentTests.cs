@@ -210,13 +210,8 @@ namespace BusNavigatorControlTests
         /// <summary>The nodes of a message and of its aliases.</summary>
         private static TreeNode[] Nodes(Host host, BusMessage message)
         {
-            return All(host.Tree.Nodes).Where(node => node.Tag == message
+            return host.All().Where(node => node.Tag == message
                 || (node.Tag as IAliasBusMessage)?.InternalMessage == message).ToArray();
-        }
-
-        private static System.Collections.Generic.IEnumerable<TreeNode> All(TreeNodeCollection nodes)
-        {
-            return nodes.Cast<TreeNode>().SelectMany(node => new[] { node }.Concat(All(node.Nodes)));
         }
 
         [Fact]

@@ -41,20 +41,13 @@ namespace BusNavigatorControlTests
         /// <summary>The node whose item is the given one, searched through the whole tree.</summary>
         public TreeNode Node(object item)
         {
-            return Find(Tree.Nodes, item);
+            return All().FirstOrDefault(node => node.Tag == item);
         }
 
-        private static TreeNode Find(TreeNodeCollection nodes, object item)
+        /// <summary>Every node of the tree, depth first.</summary>
+        public System.Collections.Generic.IEnumerable<TreeNode> All(TreeNodeCollection nodes = null)
         {
-            foreach (TreeNode node in nodes)
-            {
-                TreeNode found = node.Tag == item ? node : Find(node.Nodes, item);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
+            return (nodes ?? Tree.Nodes).Cast<TreeNode>().SelectMany(node => new[] { node }.Concat(All(node.Nodes)));
         }
 
         /// <summary>Each node under the given ones as "text {icon}", indented by depth.</summary>

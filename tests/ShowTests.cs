@@ -50,7 +50,7 @@ namespace BusNavigatorControlTests
 
                 host.Add(new Sample("Other").Configuration);
                 host.Add(first.Configuration);
-                Assert.Equal(new[] { "Sys", "Other" }, host.Tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "Sys", "Other" }, host.Roots());
                 Assert.Equal(SampleTree + SampleTree.Replace("Sys {", "Other {"), host.Dump(host.Tree.Nodes));
             }
         }
