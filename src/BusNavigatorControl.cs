@@ -360,7 +360,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
 			// The context menu is called in the OnNodeMouseClick event instead
 			// The VK_APPS key is 93 (or Keys.Apps)
 			// If this key is pressed, the context menu has to be called
-			if (e.KeyValue == (int)Keys.Apps)
+			if (e.KeyValue == (int)Keys.Apps && m_contextMenuProvider != null)
 			{
 				// With several nodes selected, every tag is passed as an IBnMessage. A tag of any
 				// other type becomes a null entry in the array.
@@ -378,7 +378,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
 				{
 					m_ContextMenuStrip = m_contextMenuProvider.GetContextMenu(m_Treeview.SelectedNode.Tag, components);
 				}
-				if (m_ContextMenuStrip != null)
+				if (m_ContextMenuStrip != null && m_Treeview.SelectedNode != null)
 				{
 					// The menu is placed to the right of the selected node and below its lower
 					// edge, with a fixed extra vertical offset of 105.
@@ -386,6 +386,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
 					Point point = new Point(r.X + m_Treeview.SelectedNode.Bounds.Width,
 						m_Treeview.SelectedNode.Bounds.Y + m_Treeview.SelectedNode.Bounds.Height + 105);
 
+					m_ContextMenuStrip.KeyDown -= new KeyEventHandler(OnContextMenuStripKeyDown);
 					m_ContextMenuStrip.KeyDown += new KeyEventHandler(OnContextMenuStripKeyDown);
 					m_ContextMenuStrip.Show(point);
 					// Marks the next window message to be swallowed so the menu is not opened a
@@ -404,7 +405,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
 
 		private void OnENTERKeyPress(object sender, EventArgs e)
 		{
-			if (m_Treeview.SelectedNode != null)
+			if (m_Treeview.SelectedNode != null && m_contextMenuProvider is IBnContextMenuProviderInternal)
 				(m_contextMenuProvider as IBnContextMenuProviderInternal).HandleDoubleClick(m_Treeview.SelectedNode.Tag);
 		}
 
@@ -493,6 +494,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
 				// the same way as when the menu is opened.
 				if (m_ContextMenuStrip != null)
 				{
+					m_ContextMenuStrip.KeyDown -= new KeyEventHandler(OnContextMenuStripKeyDown);
 					m_ContextMenuStrip.KeyDown += new KeyEventHandler(OnContextMenuStripKeyDown);
 				}
 			}

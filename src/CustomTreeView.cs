@@ -199,7 +199,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
 
                 // Range selection needs both ends under the same parent at the same level;
                 // otherwise the clicked node alone is selected and becomes the new anchor.
-                if (e.Node.Parent == m_FirstNode.Parent && e.Node.Level == m_FirstNode.Level)
+                if (m_FirstNode != null && e.Node.Parent == m_FirstNode.Parent && e.Node.Level == m_FirstNode.Level)
                 {
                     if (e.Node.Tag as IBnMessage != null)
                     {
@@ -378,7 +378,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             // HandleWM_KEYDOWN gets right amount of keystokes for input getting out of edit mode.
             if (msg.Msg == WM_KEYDOWN || msg.Msg == WM_GETDLGCODE)
             {
-                if ((int)(IntPtr)msg.WParam == VK_RETURN || ((int)(IntPtr)msg.LParam) == ENTER_KEYDOWN)
+                if ((int)(IntPtr)msg.WParam == VK_RETURN || msg.LParam.ToInt64() == ENTER_KEYDOWN)
                 {
                     // ENTER KEY DOWN. Raise the enter key press event.
                     RaiseENTERKeyPress();

@@ -51,6 +51,25 @@ namespace BusNavigatorControlTests
         }
 
         [Fact]
+        public void AppsKeyAndEnterWithoutSelectionOrProviderDoNothing()
+        {
+            using (Host host = new Host())
+            {
+                Sample sample = new Sample("Sys");
+                host.Add(sample.Configuration);
+
+                host.Key(Keys.Apps);
+                Host.Send(host.Tree, WM_KEYDOWN, VK_RETURN);
+                host.Control.SetContextMenuProvider(null);
+                host.Select(sample.Logger);
+                host.Key(Keys.Apps);
+                Host.Send(host.Tree, WM_KEYDOWN, VK_RETURN);
+                Assert.Null(host.Menus.LastMenu);
+                Assert.Empty(host.Menus.DoubleClickedItems);
+            }
+        }
+
+        [Fact]
         public void DoubleClickAndEnterHandTheItemToTheProvider()
         {
             using (Host host = new Host())
@@ -145,6 +164,10 @@ namespace BusNavigatorControlTests
                 Sample sample = new Sample("Sys");
                 host.Add(sample.Configuration);
 
+                Host.Hold(Keys.Shift);
+                host.Select(sample.Tx);
+                Assert.Equal(new object[] { sample.Tx }, host.SelectedItems());
+                Host.Hold(Keys.None);
                 host.Select(sample.Rx);
                 Host.Hold(Keys.Shift);
                 host.Select(sample.Dynamic);
