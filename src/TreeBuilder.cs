@@ -1567,8 +1567,11 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             {
                 IBnMonitoringFilter filter = sender as IBnMonitoringFilter;
                 TreeNode thisNode = TreeView.SelectedNode;
-                // This dereferences the selected node without a null check, so it assumes a node
-                // is selected when a filter's activation changes.
+                // With no node selected there is nothing to refresh.
+                if (thisNode == null)
+                {
+                    return;
+                }
                 if (filter == thisNode.Tag)
                 {
                     // Both branches set the FilterDeactive icon, whatever the filter's new state.

@@ -34,6 +34,7 @@ namespace BusNavigatorControlTests
 
                 added.Name = "Renamed";
                 Assert.Equal("Renamed", host.Node(added).Text);
+                added.Active = true;
                 host.Select(added);
                 added.Active = true;
                 Assert.Equal("MonitorFilter", host.Icon(host.Node(added)));
