@@ -156,9 +156,9 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                     {
                         foreach (TreeNode dynamicNode in dynamicMessages)
                         {
-                            // Every node for this message, under every network node, is renamed to
-                            // the sender's text.
-                            dynamicNode.Text = message.ToString();
+                            // Each node takes the text of its own tagged message, which may be an
+                            // alias rather than the sender.
+                            dynamicNode.Text = dynamicNode.Tag.ToString();
                         }
                     }
                 }

@@ -410,12 +410,10 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             }
         }
         
-        /// <summary>
-        /// LoggerRunningStateChangedEvent is not detached here, unlike in RegisterLoggerEvents.
-        /// </summary>
         private void UnRegisterLoggerEvents(IBnLogging iBnLogging)
         {
             (iBnLogging as ILoggingInternal).LoggerActiveStateChangedEvent -= new EventHandler(OnLoggerActiveStateChangedEvent);
+            (iBnLogging as ILoggingInternal).LoggerRunningStateChangedEvent -= new EventHandler(OnLoggerRunningStateChanged);
             (iBnLogging as ILoggingInternal).LoggerNameChanged -= new EventHandler(OnLoggerNameChanged);
         }
 
@@ -1092,9 +1090,9 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                 TreeNode replayParentNode = GetTreeNode(replay.Parent);
                 if (replayParentNode != null && replay != null)
                 {
-                    // A running replay uses the ActiveReplay icon; the added and active-state
-                    // handlers use Active instead.
-                    string replayIconName = replay.IsReplayRunning ? ActiveReplay : InActiveReplay;
+                    // An active replay uses the ActiveReplay icon, as in the added and active-state
+                    // handlers.
+                    string replayIconName = replay.Active ? ActiveReplay : InActiveReplay;
                     CreateExtendedNode(replayIconName, replayParentNode, replay, NodeAddType.Insert);
                     replayParentNode.Expand();
                 }
@@ -1341,12 +1339,20 @@ namespace torneTec.BusNavigator.BusNavigatorControl
 
         private void OnReplayActiveStateChangedEvent(object sender, EventArgs e)
         {
-            TreeNode node = GetTreeNode(sender);
-            IBnReplay replay = sender as IBnReplay;
-            if (replay != null && node != null)
+            if (!this.TreeView.InvokeRequired)
             {
-                string replayIconName = replay.Active? ActiveReplay : InActiveReplay;
-                node.ImageIndex = node.SelectedImageIndex = GetNodeImageIndex(replayIconName); 
+                TreeNode node = GetTreeNode(sender);
+                IBnReplay replay = sender as IBnReplay;
+                if (replay != null && node != null)
+                {
+                    string replayIconName = replay.Active? ActiveReplay : InActiveReplay;
+                    node.ImageIndex = node.SelectedImageIndex = GetNodeImageIndex(replayIconName); 
+                }
+            }
+            else
+            {
+                EventHandler handler = new EventHandler(OnReplayActiveStateChangedEvent);
+                this.TreeView.Invoke(handler, sender, e);
             }
         }
 
@@ -1919,6 +1925,10 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                 else if (tag is IBnGateway)
                 {
                     UnRegisterGatewayEvents(tag as IBnGateway);
+                }
+                else if (tag is IBnMonitor)
+                {
+                    UnRegisterMonitorEvents(tag as IBnMonitor);
                 }              
             }
         }
