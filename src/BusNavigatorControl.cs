@@ -309,27 +309,27 @@ namespace torneTec.BusNavigator.BusNavigatorControl
 			// Monitoring and animation state lives in shared static flags on
 			// MonitoringAnimationNotifications; each start or stop message only sets or clears its
 			// flag and still passes on to the check below.
-			if (m.Msg == (long)MonitoringAnimationNotifications.m_msgCANMonitoringStarted)
+			if (m.Msg == MonitoringAnimationNotifications.m_msgCANMonitoringStarted)
 			{
 				MonitoringAnimationNotifications.m_bCANMonitoringRunning = true;
 			}
-			else if (m.Msg == (long)MonitoringAnimationNotifications.m_msgCANMonitoringStopped)
+			else if (m.Msg == MonitoringAnimationNotifications.m_msgCANMonitoringStopped)
 			{
 				MonitoringAnimationNotifications.m_bCANMonitoringRunning = false;
 			}
-			else if (m.Msg == (long)MonitoringAnimationNotifications.m_msgLINMonitoringStarted)
+			else if (m.Msg == MonitoringAnimationNotifications.m_msgLINMonitoringStarted)
 			{
 				MonitoringAnimationNotifications.m_bLINMonitoringRunning = true;
 			}
-			else if (m.Msg == (long)MonitoringAnimationNotifications.m_msgLINMonitoringStopped)
+			else if (m.Msg == MonitoringAnimationNotifications.m_msgLINMonitoringStopped)
 			{
 				MonitoringAnimationNotifications.m_bLINMonitoringRunning = false;
 			}
-			else if (m.Msg == (long)MonitoringAnimationNotifications.m_msgAnimationStarted)
+			else if (m.Msg == MonitoringAnimationNotifications.m_msgAnimationStarted)
 			{
 				MonitoringAnimationNotifications.m_bAnimationRunning = true;
 			}
-			else if (m.Msg == (long)MonitoringAnimationNotifications.m_msgAnimationStopped)
+			else if (m.Msg == MonitoringAnimationNotifications.m_msgAnimationStopped)
 			{
 				MonitoringAnimationNotifications.m_bAnimationRunning = false;
 			}

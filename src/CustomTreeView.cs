@@ -51,7 +51,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                     return;
                 }
 
-                if (m.Msg == WM_KEYDOWN && (((int)(IntPtr)m.WParam == VK_RETURN) || ((int)(IntPtr)m.LParam == ENTER_KEYDOWN)))
+                if (m.Msg == WM_KEYDOWN && (((int)m.WParam == VK_RETURN) || ((int)m.LParam == ENTER_KEYDOWN)))
                 {
                     // send a TVM_ENDEDITLABELNOW to commit label edit
                     SendMessage(parentHandle, TVM_ENDEDITLABELNOW, IntPtr.Zero, IntPtr.Zero);
@@ -61,7 +61,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                     return;
                 }
 
-                if (m.Msg == WM_KEYDOWN && (((int)(IntPtr)m.WParam == VK_ESCAPE) || ((int)(IntPtr)m.LParam == ESCAPE_KEYDOWN)))
+                if (m.Msg == WM_KEYDOWN && (((int)m.WParam == VK_ESCAPE) || ((int)m.LParam == ESCAPE_KEYDOWN)))
                 {
                     // send a TVM_ENDEDITLABELNOW to cancel label edit
                     SendMessage(parentHandle, TVM_ENDEDITLABELNOW, new IntPtr(1), IntPtr.Zero);
@@ -378,7 +378,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             // HandleWM_KEYDOWN gets right amount of keystokes for input getting out of edit mode.
             if (msg.Msg == WM_KEYDOWN || msg.Msg == WM_GETDLGCODE)
             {
-                if ((int)(IntPtr)msg.WParam == VK_RETURN || msg.LParam.ToInt64() == ENTER_KEYDOWN)
+                if ((int)msg.WParam == VK_RETURN || msg.LParam.ToInt64() == ENTER_KEYDOWN)
                 {
                     // ENTER KEY DOWN. Raise the enter key press event.
                     RaiseENTERKeyPress();
@@ -387,7 +387,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             else if (msg.Msg == WM_KEYUP)
             {
                 // This is for making edit mode available using F2
-                if ((int)(IntPtr)msg.WParam == VK_F2)
+                if ((int)msg.WParam == VK_F2)
                 {
                     HandleLabelEdit();
                 }

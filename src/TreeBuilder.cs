@@ -97,20 +97,15 @@ namespace torneTec.BusNavigator.BusNavigatorControl
         /// <param name="busConfiguration">The Bus configuration.</param>
         public void BuildTree(IBnBusConfiguration busConfiguration)
         {
-            // The timing values are computed but never used.
-            DateTime time1 = DateTime.Now;
             if (busConfiguration != null)
             {
-                TreeNode rootNode = null;
-                rootNode = BuildTreeInternal(busConfiguration);
+                TreeNode rootNode = BuildTreeInternal(busConfiguration);
                 // Gateways go under the root after processors, so they come after them in the
                 // list.
                 BuildGateWayNode(rootNode, busConfiguration);
                 
                 rootNode.Expand();
             }
-            DateTime time2 = DateTime.Now;
-            TimeSpan diff = time2 - time1;
         }
 
         /// <summary>
@@ -943,8 +938,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
         /// <param name="busConfiguration">The bus configuration.</param>
         protected virtual TreeNode BuildTreeInternal(IBnBusConfiguration busConfiguration)
         {
-            TreeNode systemNode = null;
-            systemNode = CreateExtendedNode(RootNode, null, busConfiguration, NodeAddType.Add);
+            TreeNode systemNode = CreateExtendedNode(RootNode, null, busConfiguration, NodeAddType.Add);
             // The root is created with no parent, so it is added to the view here unless already
             // present.
             if ((TreeView.Nodes.Contains(systemNode)) == false)
@@ -1859,9 +1853,9 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                 foreach (IBnMessage bnMessage in matrix.BusMessages)
                 {
                     // Only configured messages get a node.
-                    if ((bnMessage as IBnMessage).Configured)
+                    if (bnMessage.Configured)
                     {
-                        AddDynamicMessage(bnMessage as IBnMessage);
+                        AddDynamicMessage(bnMessage);
                     }
                 }
             }
