@@ -337,10 +337,10 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             }
             Color back = node.TreeView.BackColor;
             Color fore = node.TreeView.ForeColor;
-            foreach (System.Windows.Forms.TreeNode nodes in m_SelectedNodes)
+            foreach (System.Windows.Forms.TreeNode selectedNode in m_SelectedNodes)
             {
-                nodes.BackColor = back;
-                nodes.ForeColor = fore;
+                selectedNode.BackColor = back;
+                selectedNode.ForeColor = fore;
             }
         }
 

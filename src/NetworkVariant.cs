@@ -6,7 +6,7 @@ using torneTec.BusNavigator.BusConfigurationDocument;
 namespace torneTec.BusNavigator.BusNavigatorControl
 {
     /// <summary>
-    /// Networkoding visualization specific TreeBuilder
+    /// Network node hierarchy specific TreeBuilder
     /// </summary>
     class NetworkVariant : TreeBuilder
     {

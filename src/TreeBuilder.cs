@@ -674,11 +674,11 @@ namespace torneTec.BusNavigator.BusNavigatorControl
         /// This function will return last index of monitoring filters and monitors in a tree.
         /// </summary>
         /// <param name="parentNode">The parent node.</param>
-        /// <param name="typeOfObject">The type of object.</param>
+        /// <param name="newItem">The item to be added.</param>
         /// <returns>
         /// Returns the index for a node to be added.
         /// </returns>
-        private int GetLastIndex(TreeNode parentNode, object typeOfObject)
+        private int GetLastIndex(TreeNode parentNode, object newItem)
         {
             int lastIndex = 0;
             int noOfLoggingNodes = 0;
@@ -715,7 +715,7 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                     // Siblings of the same runtime type as the new item form a run; the new node
                     // goes right after that run. Nodes of other types met before the first match
                     // are counted in noOfLoggingNodes so the offset includes them.
-                    if (node.Tag.GetType() == typeOfObject.GetType())
+                    if (node.Tag.GetType() == newItem.GetType())
                     {
                         isConfigureObjectAdded = true;
                         lastIndex++;
@@ -747,17 +747,17 @@ namespace torneTec.BusNavigator.BusNavigatorControl
                 }
 
                 // else add the logging nodes.
-                if ((typeOfObject.GetType() == typeof(Monitor)) || (typeOfObject.GetType() == typeof(Logging)))
+                if ((newItem.GetType() == typeof(Monitor)) || (newItem.GetType() == typeof(Logging)))
                 {
                     lastIndex = lastIndex + noOfLoggingNodesWithMonitor;
                 }
-                else if (typeOfObject.GetType() == typeof(Replay))
+                else if (newItem.GetType() == typeof(Replay))
                 {
                     // lastIndex is replaced here rather than added to, because it is still zero
                     // when no same-type sibling was found.
                     lastIndex = noOfLoggingNodesWithMonitor + noOfLoggingNodesWithLogging;
                 }
-                else if (typeOfObject.GetType() == typeof(MonitoringFilter))
+                else if (newItem.GetType() == typeof(MonitoringFilter))
                 {
                     lastIndex = noOfLoggingNodesWithMonitor + noOfLoggingNodesWithLogging + noOfLoggingNodesWithReplay;
                 }
@@ -1509,11 +1509,11 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             if (!this.TreeView.InvokeRequired)
             {
                 TreeNode node = GetTreeNode(sender);
-                ILoggingInternal thisVariant = sender as ILoggingInternal;
-                if (node != null && thisVariant != null)
+                ILoggingInternal thisLogger = sender as ILoggingInternal;
+                if (node != null && thisLogger != null)
                 {
-                    node.Name = thisVariant.Name;
-                    node.Text = thisVariant.Name;
+                    node.Name = thisLogger.Name;
+                    node.Text = thisLogger.Name;
                 }
             }
             else
@@ -1528,11 +1528,11 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             if (!this.TreeView.InvokeRequired)
             {
                 TreeNode node = GetTreeNode(sender);
-                IBnMonitor thisVariant = sender as IBnMonitor;
-                if (node != null && thisVariant != null)
+                IBnMonitor thisMonitor = sender as IBnMonitor;
+                if (node != null && thisMonitor != null)
                 {
-                    node.Name = thisVariant.Name;
-                    node.Text = thisVariant.Name;
+                    node.Name = thisMonitor.Name;
+                    node.Text = thisMonitor.Name;
                 }
             }
             else
@@ -1608,10 +1608,10 @@ namespace torneTec.BusNavigator.BusNavigatorControl
             {
                 IBnMonitoringFilter filter = e.MonitorFilter as IBnMonitoringFilter;
                 // filter is dereferenced before the null check, so a null filter throws here.
-                TreeNode methodParent = GetTreeNode(filter.Parent);
-                if (methodParent != null && filter != null)
+                TreeNode filterParentNode = GetTreeNode(filter.Parent);
+                if (filterParentNode != null && filter != null)
                 {
-                    CreateExtendedNode(FilterDeactive, methodParent, filter, NodeAddType.Insert);
+                    CreateExtendedNode(FilterDeactive, filterParentNode, filter, NodeAddType.Insert);
                 }
             }
             else
